@@ -16,6 +16,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
+[assembly: WebResource("AEClassifiedsWebpart.reset.js", "text/javascript")]
+[assembly: WebResource("AEClassifiedsWebpart.edit.gif", "image/gif")]
+[assembly: WebResource("AEClassifiedsWebpart.report.gif", "image/gif")]
 
 namespace AEClassifiedsWebpart
 {
@@ -1025,10 +1028,8 @@ namespace AEClassifiedsWebpart
                                             {
                                                 if (columns[j] == itemDateColumn)
                                                 {
-                                                    int jj = j;
-                                                    if (gv.AllowGrouping) jj++;
-                                                    if (trace) dmp += "<br>Created=" + vals[jj];
-                                                    DateTime ix = DateTime.Parse(vals[jj]);
+                                                    if (trace) dmp += "<br>Created=" + vals[j];
+                                                    DateTime ix = DateTime.Parse(vals[j]);
                                                     if (DateTime.Today > ix.AddDays(expireDays) || relistAlways)
                                                     {
                                                         if (SPVersion >= 14)
@@ -1144,7 +1145,7 @@ namespace AEClassifiedsWebpart
                                     {
                                         if (columns[add] == "Encoded Absolute URL")
                                         {
-                                            imgCell = e.Row.Cells[add].Text;
+                                            imgCell = e.Row.Cells[gv.AllowGrouping ? add + 1 : add].Text;
                                             break;
                                         }
                                     }
@@ -2711,6 +2712,348 @@ namespace AEClassifiedsWebpart
                 this.Controls.Add(new LiteralControl("</td></tr></table>"));
                 #endregion
             }
+        }
+        #endregion
+
+        #region Load Data
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            this.EnsureChildControls();
+            if (isDisabled || hasError || string.IsNullOrEmpty(listName)) return;
+            if (trace) dmp += "<li><b>Load Data</b>";
+
+            try
+            {
+                //
+                // open list
+                //
+                myList = myWeb.Lists[listName];
+                isDocumentLibrary = (myList.BaseType == SPBaseType.DocumentLibrary);
+                isPictureLibrary = (myList.BaseTemplate == SPListTemplateType.PictureLibrary);
+                if (trace) dmp += "<li>List=" + listName + "|DocLib=" + isDocumentLibrary + "|PicLib=" + isPictureLibrary;
+
+                //
+                // item pages
+                //
+                string site = "";
+                if (!string.IsNullOrEmpty(siteName)) site = "&site=" + siteName;
+                editURL = myWeb.Url + "/" + myList.Forms[PAGETYPE.PAGE_EDITFORM].Url + "?ID=";
+                viewURL = myWeb.Url + "/" + myList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url + "?ID=";
+                attachURL = myWeb.Url + "/_layouts/AttachFile.aspx?ListId=" + myList.ID + "&ItemId=";
+                relistURL = myWeb.Url + "/_layouts/AEClassifiedsWebpart/AERelist.aspx?list=" + listName + site + "&id=";
+                archiveURL = myWeb.Url + "/_layouts/AEClassifiedsWebpart/AEArchive.aspx?list=" + listName + site + "&id=";
+
+                //
+                // columns: internal names and types
+                //
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    if (columns[i] == "Report" || columns[i] == "Edit")
+                    {
+                        // no list field: the cells carry the item's ID
+                        columnInternalNames[i] = columns[i];
+                        colType[i] = "";
+                        if (columns[i] == "Report") reportColumn = i;
+                        continue;
+                    }
+                    SPField field = myList.Fields.GetField(columns[i]);
+                    columnInternalNames[i] = field.InternalName;
+                    colType[i] = field.TypeAsString;
+                    if (colType[i] == "Currency") Currency.Add(columns[i]);
+                    if (trace) dmp += "<li>Column " + columns[i] + "=" + columnInternalNames[i] + "|" + colType[i];
+                }
+
+                //
+                // list view
+                //
+                if (hasViewCombo)
+                    ViewCombo_SelectedIndexChanged(this, EventArgs.Empty);
+                else
+                    selViewName = viewName;
+                SPQuery query = new SPQuery();
+                if (!string.IsNullOrEmpty(selViewName))
+                {
+                    try
+                    {
+                        query = new SPQuery(myList.Views[selViewName]);
+                    }
+                    catch (ArgumentException)
+                    {
+                        if (trace) dmp += "<li>No list view " + selViewName;
+                    }
+                }
+                if (trace) dmp += "<li>View=" + selViewName;
+
+                //
+                // items and their attachments
+                //
+                query.ExpandUserField = true;
+                SPListItemCollection items = myList.GetItems(query);
+                foreach (SPListItem item in items)
+                {
+                    foreach (string fileName in item.Attachments)
+                    {
+                        Attachments.Add(item.Attachments.UrlPrefix + fileName);
+                    }
+                }
+                DataTable table = items.GetDataTable();
+                if (trace) dmp += "<li>Items=" + items.Count + "|Attachments=" + Attachments.Count;
+
+                //
+                // grid columns
+                //
+                string[] hide = hideColumns.Split(';');
+                gv.Columns.Clear();
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    BoundField bf = new BoundField();
+                    bf.DataField = (colType[i] == "") ? idColumn : columnInternalNames[i];
+                    bf.SortExpression = bf.DataField;
+                    bf.HeaderText = (i == columns.Length - 1) ? "" : headers[i];
+                    if (Array.IndexOf(hide, columns[i]) >= 0 || (hideApprovalColumns && columns[i] == "Approval Status")) bf.Visible = false;
+                    gv.Columns.Add(bf);
+                }
+                headerText = _HeaderText;
+
+                if (table == null)
+                {
+                    // no item: the grid shows its EmptyDataText
+                    gv.DataSource = null;
+                    gv.DataBind();
+                    gvOK = true;
+                    return;
+                }
+
+                //
+                // filters
+                //
+                List<string> filters = new List<string>();
+                string eventTarget = this.Page.Request.Form["__EVENTTARGET"];
+                string eventArgument = this.Page.Request.Form["__EVENTARGUMENT"] ?? "";
+
+                // my items
+                bool myItems = false;
+                if (!string.IsNullOrEmpty(myItemsButton))
+                {
+                    myItems = (this.ViewState["AECFMyItems"] != null && (bool)this.ViewState["AECFMyItems"]);
+                    if (eventTarget == "__Page" && eventArgument == "AECFMyItems")
+                    {
+                        myItems = !myItems;
+                        this.ViewState["AECFMyItems"] = myItems;
+                    }
+                    if (myItems)
+                    {
+                        filters.Add("Convert([Author], 'System.String') LIKE '*,#" + LikeEscape(userName) + ",#*'");
+                        viewLabel.Text = viewAllItems;
+                    }
+                    if (trace) dmp += "<li>My items=" + myItems;
+                }
+
+                // expired items (shown in My items, to be relisted)
+                if (expireDays > 0 && !myItems)
+                {
+                    string dateField = myList.Fields.GetField(itemDateColumn).InternalName;
+                    filters.Add("[" + dateField + "] >= #" + DateTime.Today.AddDays(-expireDays).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) + "#");
+                }
+
+                // approved items
+                if (_ShowOnlyApprovedItems) filters.Add("[_ModerationStatus] = 0");
+
+                // search bar
+                if (sFilter != null)
+                {
+                    for (int i = 0; i < sFilter.Length; i++)
+                    {
+                        string field = myList.Fields.GetField(sFilter[i].TrimStart('@', '$')).InternalName;
+                        if (tbox[i] != null)
+                        {
+                            if (!string.IsNullOrEmpty(tbox[i].Text))
+                                filters.Add("Convert([" + field + "], 'System.String') LIKE '*" + LikeEscape(tbox[i].Text) + "*'");
+                        }
+                        else if (combo[i] != null)
+                        {
+                            ArrayList values = (ArrayList)comboValues[i];
+                            foreach (DataRow row in table.Rows)
+                            {
+                                string v = LookupValue(row[field].ToString());
+                                if (v != "" && !values.Contains(v)) values.Add(v);
+                            }
+                            values.Sort();
+                            string sel = combo[i].SelectedValue;
+                            if (string.IsNullOrEmpty(sel) && !this.Page.IsPostBack) sel = this.Page.Request.QueryString[sFilter[i].Substring(1)] ?? "";
+                            combo[i].Items.Clear();
+                            combo[i].Items.Add(new ListItem("", ""));
+                            foreach (string v in values) combo[i].Items.Add(new ListItem(v, v));
+                            if (values.Contains(sel)) combo[i].SelectedValue = sel;
+                            if (i != categoryCombo && sel != "") filters.Add(EqualsFilter(field, sel));
+                        }
+                        else if (sFilter[i].StartsWith("$"))
+                        {
+                            // hidden filter: the connected field value, else the URL parameter
+                            string v = (myProvider != null) ? myConnField : this.Page.Request.QueryString[sFilter[i].Substring(1)];
+                            if (!string.IsNullOrEmpty(v)) filters.Add(EqualsFilter(field, v));
+                        }
+                    }
+                }
+
+                // filter connections: "Filter Value {n}" stands for the n-th column
+                foreach (IFilterValues provider in filterProviders)
+                {
+                    if (provider.ParameterValues == null || provider.ParameterValues.Count == 0 || nbrFilterConnections >= filterConnectionColumn.Length) continue;
+                    int n = int.Parse(provider.ParameterName.Substring(FilterNamePrefix.Length).Trim('{', '}'));
+                    filterConnectionColumn[nbrFilterConnections] = columnInternalNames[n - 1];
+                    filterConnectionValues[nbrFilterConnections] = string.Join(";", provider.ParameterValues);
+                    List<string> any = new List<string>();
+                    foreach (string v in provider.ParameterValues) any.Add(EqualsFilter(columnInternalNames[n - 1], v));
+                    filters.Add("(" + string.Join(" OR ", any) + ")");
+                    if (trace) dmp += "<li>Filter connection " + filterConnectionColumn[nbrFilterConnections] + "=" + filterConnectionValues[nbrFilterConnections];
+                    nbrFilterConnections++;
+                }
+
+                //
+                // category tabs and category drop-down
+                //
+                if (hasTabs || categoryCombo >= 0)
+                {
+                    string catField = myList.Fields.GetField(categoryField).InternalName;
+                    if (eventTarget == "__Page" && eventArgument.StartsWith("AECFTab_"))
+                        selCategory = eventArgument.Substring(8);
+                    else if (categoryCombo >= 0)
+                        selCategory = combo[categoryCombo].SelectedValue;
+                    else if (this.Page.IsPostBack)
+                        selCategory = currentTab.Value;
+                    else
+                        selCategory = defaultTab;
+                    currentTab.Value = selCategory;
+                    if (categoryCombo >= 0 && ((ArrayList)comboValues[categoryCombo]).Contains(selCategory)) combo[categoryCombo].SelectedValue = selCategory;
+                    emptyTabSelected = (selCategory == "");
+                    if (trace) dmp += "<li>Category=" + selCategory;
+
+                    if (hasTabs)
+                    {
+                        // count the items that pass every other filter
+                        Dictionary<string, int> counts = new Dictionary<string, int>();
+                        if (showEmptyTabs && myList.Fields.GetField(categoryField) is SPFieldMultiChoice)
+                        {
+                            foreach (string c in ((SPFieldMultiChoice)myList.Fields.GetField(categoryField)).Choices) counts[c] = 0;
+                        }
+                        foreach (DataRowView row in new DataView(table, string.Join(" AND ", filters), "", DataViewRowState.CurrentRows))
+                        {
+                            string c = LookupValue(row[catField].ToString());
+                            if (c == "") continue;
+                            counts[c] = counts.ContainsKey(c) ? counts[c] + 1 : 1;
+                        }
+
+                        // tabsort names first, the others in alphabetical order
+                        List<string> order = new List<string>();
+                        foreach (string c in tabSortOrder.Split(','))
+                        {
+                            if (counts.ContainsKey(c.Trim()) && !order.Contains(c.Trim())) order.Add(c.Trim());
+                        }
+                        List<string> rest = new List<string>(counts.Keys);
+                        rest.Sort();
+                        foreach (string c in rest)
+                        {
+                            if (!order.Contains(c)) order.Add(c);
+                        }
+
+                        string rowBreak = (tabLayout == TabLayouts.Left || tabLayout == TabLayouts.Right) ? "</tr><tr>" : "";
+                        foreach (string c in order)
+                        {
+                            Categories.Add(c);
+                            CatCounter.Add(counts[c]);
+                            string colour = "";
+                            foreach (string tc in tabColors.Split(','))
+                            {
+                                int stx = tc.IndexOf(":");
+                                if (stx > 0 && tc.Substring(0, stx).Trim() == c) colour = ";background-color:" + tc.Substring(stx + 1);
+                            }
+                            CatColours.Add(colour);
+                            string icon = "";
+                            foreach (string ti in tabIcons.Split(','))
+                            {
+                                int stx = ti.IndexOf(":");
+                                if (stx > 0 && ti.Substring(0, stx).Trim() == c) icon = "<img src='" + ti.Substring(stx + 1) + "' border=0>&nbsp;";
+                            }
+                            string tab = tabCss + colour;
+                            if (c == selCategory) tab += ";" + activeTabCss;
+                            string onclick = " ONCLICK=\"javascript:__doPostBack('__Page', 'AECFTab_" + HttpUtility.HtmlAttributeEncode(c.Replace("'", "\\'")) + "');javascript:return false;\"";
+                            string td = "<td class=AECFTab style='" + tab + "'><a " + tabLinkStyle + onclick + " href='#'>" + icon + HttpUtility.HtmlEncode(c) + " (" + counts[c] + ")</a></td>";
+                            filterTabs += vieAllTabOnTop ? rowBreak + td : td + rowBreak;
+                        }
+                    }
+
+                    if (selCategory != "") filters.Add(EqualsFilter(catField, selCategory));
+                }
+
+                //
+                // sort: header click, then the kept sort, then SortBy
+                //
+                string sort = "";
+                if (!string.IsNullOrEmpty(sortExp))
+                    sort = "[" + sortExp + "] " + sortDir;
+                else if (this.ViewState["SortExpression"] != null)
+                    sort = "[" + this.ViewState["SortExpression"] + "] " + this.ViewState["SortDirection"];
+                else if (!string.IsNullOrEmpty(_SortBy))
+                {
+                    string sortBy = _SortBy.Trim();
+                    string dir = "asc";
+                    if (sortBy.ToLower().EndsWith(" desc") || sortBy.ToLower().EndsWith(" asc"))
+                    {
+                        dir = sortBy.Substring(sortBy.LastIndexOf(' ') + 1).ToLower();
+                        sortBy = sortBy.Substring(0, sortBy.LastIndexOf(' ')).Trim();
+                    }
+                    sort = "[" + myList.Fields.GetField(sortBy).InternalName + "] " + dir;
+                }
+
+                //
+                // grouping
+                //
+                groupBy = _GroupBy;
+                if (!string.IsNullOrEmpty(groupBy))
+                {
+                    gv.AllowGrouping = true;
+                    gv.GroupField = myList.Fields.GetField(groupBy).InternalName;
+                    gv.GroupFieldDisplayName = groupBy;
+                    gv.DisplayGroupFieldName = true;
+                    sort = "[" + gv.GroupField + "] asc" + (sort != "" ? ", " + sort : "");
+                }
+
+                DataView dv = new DataView(table);
+                dv.RowFilter = string.Join(" AND ", filters);
+                dv.Sort = sort;
+                if (trace) dmp += "<li>RowFilter=" + HttpUtility.HtmlEncode(dv.RowFilter) + "<li>Sort=" + sort + "|Rows=" + dv.Count;
+
+                gv.DataSource = dv;
+                gv.DataBind();
+                gvOK = true;
+            }
+            catch (Exception eL)
+            {
+                lit += "<br>List Error: " + eL.Message;
+                if (trace) dmp += "<br><font color=red>List Error: " + eL.Message + "</font><br>" + eL.StackTrace;
+            }
+        }
+
+        // a lookup's "id;#value" as its value
+        private static string LookupValue(string value)
+        {
+            int l = value.IndexOf(";#");
+            return (l >= 0) ? value.Substring(l + 2) : value;
+        }
+
+        // a value inside a RowFilter LIKE pattern: quotes doubled, wildcards and brackets taken literally
+        private static string LikeEscape(string value)
+        {
+            return Regex.Replace(value.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
+        }
+
+        // RowFilter: the column equals the value, or holds it as a lookup ("id;#value")
+        private static string EqualsFilter(string field, string value)
+        {
+            string col = "Convert([" + field + "], 'System.String')";
+            return "(" + col + " = '" + value.Replace("'", "''") + "' OR " + col + " LIKE '*;#" + LikeEscape(value) + "')";
         }
         #endregion
 
