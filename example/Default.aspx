@@ -8,7 +8,7 @@
 <form id="form1" runat="server">
 <WebPartPages:WebPartZone ID="Main" runat="server">
   <AE:AEClassifieds ID="Classifieds" runat="server" Title="Classifieds" ListName="Classifieds"
-    Template="Title;Picture;Price;Category;Created;Author;E-Mail"
+    Template="Title;Picture;Price;Category;Created;Author;E-Mail;Description/view=Bargains" ViewName="all;Vehicles;Bargains"
     TabLayout="Top" SearchFilter="Title;@Category/button/reset" PageSize="5" ExpireDays="0"
     Options="myitems=1|relist=1" />
   <WebPartPages:QueryStringFilter ID="CategoryFilter" runat="server" QueryStringParameterName="category"

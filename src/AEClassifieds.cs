@@ -2819,7 +2819,7 @@ namespace AEClassifiedsWebpart
                 if (table == null)
                 {
                     // no item: the grid shows its EmptyDataText
-                    gv.DataSource = null;
+                    gv.DataSource = new object[0];
                     gv.DataBind();
                     gvOK = true;
                     return;
@@ -2842,11 +2842,8 @@ namespace AEClassifiedsWebpart
                         myItems = !myItems;
                         this.ViewState["AECFMyItems"] = myItems;
                     }
-                    if (myItems)
-                    {
-                        filters.Add("Convert([Author], 'System.String') LIKE '*,#" + LikeEscape(userName) + ",#*'");
-                        viewLabel.Text = viewAllItems;
-                    }
+                    if (myItems) filters.Add("Convert([Author], 'System.String') LIKE '*,#" + LikeEscape(userName) + ",#*'");
+                    viewLabel.Text = myItems ? viewAllItems : viewMyItems;
                     if (trace) dmp += "<li>My items=" + myItems;
                 }
 

@@ -1,7 +1,7 @@
 // Stand-in for SharePoint's Query String (URL) Filter web part: offers the value(s) of one URL
-// parameter as IFilterValues (named by the consumer parameter it is set to, "Filter Value {n}") and
-// as IWebPartField, and connects itself to its consumer web part before PreRender, as SharePoint's
-// web part manager would. It renders nothing.
+// parameter as IFilterValues (named by the consumer parameter it is set to, "Filter Value {n}") or,
+// with no consumer parameter, as IWebPartField, and connects itself to its consumer web part before
+// PreRender, as SharePoint's web part manager would. It renders nothing.
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -17,7 +17,7 @@ namespace SharePointHost
         /// <summary>The URL parameter whose value(s) this filter offers.</summary>
         public string QueryStringParameterName { get; set; }
 
-        /// <summary>The consumer parameter, such as "Filter Value {2}"; empty: no filter values connection.</summary>
+        /// <summary>The consumer parameter, such as "Filter Value {2}"; empty: a field connection instead.</summary>
         public string ConsumerParameterName { get; set; }
 
         /// <summary>The ID of the consumer web part.</summary>
@@ -53,7 +53,8 @@ namespace SharePointHost
             Control consumer = NamingContainer.FindControl(ConsumerID);
             if (!string.IsNullOrEmpty(ConsumerParameterName))
                 consumer.GetType().GetMethod("SetConsumerFilterConnection").Invoke(consumer, new object[] { this });
-            consumer.GetType().GetMethod("SetConnectionInterface").Invoke(consumer, new object[] { this });
+            else
+                consumer.GetType().GetMethod("SetConnectionInterface").Invoke(consumer, new object[] { this });
         }
     }
 }
