@@ -2923,7 +2923,7 @@ namespace AEClassifiedsWebpart
                     else
                         selCategory = defaultTab;
                     currentTab.Value = selCategory;
-                    if (categoryCombo >= 0 && ((ArrayList)comboValues[categoryCombo]).Contains(selCategory)) combo[categoryCombo].SelectedValue = selCategory;
+                    if (categoryCombo >= 0 && combo[categoryCombo].Items.FindByValue(selCategory) != null) combo[categoryCombo].SelectedValue = selCategory;
                     emptyTabSelected = (selCategory == "");
                     if (trace) dmp += "<li>Category=" + selCategory;
 

@@ -103,6 +103,15 @@ namespace AEClassifieds.Tests
         }
 
         [Fact]
+        public void DocumentLibrary_FilesLinkToTheirUrlsWithIcons()
+        {
+            string html = host.Get("/docs.aspx?list=Docs", null);
+            Assert.Contains("<a href='" + host.BaseUrl + "/Docs/report.pdf'>report</a>", html);
+            Assert.Contains("<img src='/_layouts/15/images/icpdf.gif' />", html);
+            Assert.Contains("Type : txt", html);
+        }
+
+        [Fact]
         public void Errors_UnknownListAndEmptyList()
         {
             string unknown = host.Get("/list.aspx?list=NoSuchList", null);
@@ -170,6 +179,15 @@ namespace AEClassifieds.Tests
             string none = host.PostBack("/list.aspx", html, null, "", "", new Dictionary<string, string> { { box, "piano" }, { button, "Search" } });
             Assert.Empty(Titles(none));
             Assert.Contains("Nothing here", none);
+
+            // a drop-down of another column; the tabs count only what it leaves
+            string tabs = host.Get("/tabs.aspx", null);
+            string price = Regex.Match(tabs, "<select name=\"([^\"]*AECFWPcombo0)\"").Groups[1].Value;
+            Assert.Matches("<option value=\"120\">120</option>\\s*<option value=\"250\">250</option>", tabs);
+            string cheap = host.PostBack("/tabs.aspx", tabs, null, price, "", new Dictionary<string, string> { { price, "120" } });
+            Assert.Equal(new[] { "Sofa" }, Titles(cheap));
+            Assert.Contains(">Furniture (1)</a>", cheap);
+            Assert.DoesNotContain(">Bikes (", cheap);
         }
 
         [Fact]
@@ -191,6 +209,8 @@ namespace AEClassifieds.Tests
             Assert.Equal(new[] { "Kayak" }, Titles(host.Get("/connected.aspx?price=700", null)));
             Assert.Equal(new[] { "Kayak", "Wardrobe" }.OrderBy(t => t), Titles(host.Get("/connected.aspx?price=700&price=80", null)).OrderBy(t => t));
             Assert.Equal(new[] { "Sofa", "Wardrobe" }.OrderBy(t => t), Titles(host.Get("/connected.aspx?cat=Furniture", null)).OrderBy(t => t));
+            // with no field provider, "$Category" takes the URL parameter Category
+            Assert.Equal(new[] { "Kayak" }, Titles(host.Get("/grouped.aspx?Category=Boats", null)));
         }
         #endregion
 

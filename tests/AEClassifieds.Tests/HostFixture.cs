@@ -53,6 +53,14 @@ namespace AEClassifieds.Tests
       <item ID='4' Title='Road bike' Category='Bikes' Price='900' Created='" + Day(2) + @"' Author='carol' _ModerationStatus='2' />
       <item ID='5' Title='Wardrobe' Category='Furniture' Price='80' Created='" + Day(5) + @"' Author='alice' _ModerationStatus='0' />
     </list>
+    <list title='Docs' url='Docs' template='DocumentLibrary'>
+      <field name='FileLeafRef' title='Name' type='File' />
+      <field name='DocIcon' title='Type' type='Computed' />
+      <field name='EncodedAbsUrl' title='Encoded Absolute URL' type='Computed' />
+      <field name='ID' type='Counter' />
+      <item ID='1' FileLeafRef='report.pdf' />
+      <item ID='2' FileLeafRef='notes.txt' />
+    </list>
     <list title='Empty' url='Lists/Empty'>
       <field name='Title' type='Text' />
       <field name='ID' type='Counter' />
@@ -65,12 +73,13 @@ namespace AEClassifieds.Tests
         {
             { "list", "Template='Title;Picture;Price;Category;Created;Author' SearchFilter='Title;@Category/button/reset' TabLayout='Top' Options='myitems=1|emptytext=Nothing here'" },
             { "paged", "Template='Title;Price' PageSize='2' SortBy='Price asc'" },
-            { "grouped", "Template='Title;Category;Price' GroupBy='Category'" },
+            { "grouped", "Template='Title;Category;Price' GroupBy='Category' SearchFilter='$Category'" },
             { "filtered", "Template='Title;Price' ExpireDays='10' ShowOnlyApprovedItems='true'" },
-            { "tabs", "Template='Title;Category' TabLayout='Top' Options='tabsort=Furniture|tabcolor=Boats:#ff0000'" },
+            { "tabs", "Template='Title;Category;Price' TabLayout='Top' SearchFilter='@Price' Options='tabsort=Furniture|tabcolor=Boats:#ff0000'" },
             { "lefttabs", "Template='Title;Category' TabLayout='Left' Options='defaulttab=Boats'" },
             { "connected", "Template='Title;Price;Category' SearchFilter='Title;$Category'" },
             { "views", "Template='Title;Price;Created/view=Boats' ViewName='Cheap;Boats'" },
+            { "docs", "Template='Type;Name;Encoded Absolute URL' GroupBy='Type'" },
             { "tools", "Template='Title;Created;Author' GroupBy='Category' ExpireDays='10' Options='myitems=1|relist=1'" },
         };
 
