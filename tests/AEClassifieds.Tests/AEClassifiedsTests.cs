@@ -66,6 +66,7 @@ namespace AEClassifieds.Tests
             Assert.Contains("<a href='mailto:alice@test.example' style='vertical-align:top'>Alice Miller</a>", html);
             Assert.Contains(">$250.00<", html);
             Assert.Contains("<img src='" + host.BaseUrl + "/Lists/Ads/Attachments/1/bike.jpg' height=48", html);
+            Assert.Contains("<a href='mailto:abuse@test.example?subject=Report 1: Mountain bike' title='report inappropriate Ad..'>", html);
         }
 
         [Fact]

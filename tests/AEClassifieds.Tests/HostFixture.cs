@@ -71,7 +71,7 @@ namespace AEClassifieds.Tests
         // page name: the web part's attributes
         public static readonly Dictionary<string, string> Pages = new Dictionary<string, string>
         {
-            { "list", "Template='Title;Picture;Price;Category;Created;Author' SearchFilter='Title;@Category/button/reset' TabLayout='Top' Options='myitems=1|emptytext=Nothing here'" },
+            { "list", "Template='Title;Picture;Price;Category;Created;Author;Report' InappropriateAd='abuse@test.example;Report {ID}: {Title}' SearchFilter='Title;@Category/button/reset' TabLayout='Top' Options='myitems=1|emptytext=Nothing here'" },
             { "paged", "Template='Title;Price' PageSize='2' SortBy='Price asc'" },
             { "grouped", "Template='Title;Category;Price' GroupBy='Category' SearchFilter='$Category'" },
             { "filtered", "Template='Title;Price' ExpireDays='10' ShowOnlyApprovedItems='true'" },
