@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint
             Element = element;
         }
 
-        public string Title { get { return (string)Element.Attribute("title"); } }
+        internal string Title { get { return (string)Element.Attribute("title"); } }
         internal string Url { get { return (string)Element.Attribute("url") ?? "Lists/" + Title; } }
         public Guid ID { get { return new Guid((string)Element.Attribute("id") ?? Guid.Empty.ToString()); } }
         public SPListTemplateType BaseTemplate { get { return (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)Element.Attribute("template") ?? "GenericList"); } }
@@ -147,8 +147,7 @@ namespace Microsoft.SharePoint
 
     public class SPView
     {
-        internal SPView(XElement element) { Title = (string)element.Attribute("name"); Filter = (string)element.Attribute("filter") ?? ""; Sort = (string)element.Attribute("sort") ?? ""; }
-        public string Title { get; private set; }
+        internal SPView(XElement element) { Filter = (string)element.Attribute("filter") ?? ""; Sort = (string)element.Attribute("sort") ?? ""; }
         internal string Filter;
         internal string Sort;
     }
@@ -281,7 +280,6 @@ namespace Microsoft.SharePoint
         }
 
         public string UrlPrefix { get; private set; }
-        public int Count { get { return names.Length; } }
         public IEnumerator GetEnumerator() { return names.GetEnumerator(); }
     }
 }

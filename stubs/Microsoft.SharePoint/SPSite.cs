@@ -32,7 +32,7 @@ namespace Microsoft.SharePoint
         public SPWeb Web { get { return Site.RootWeb; } }
     }
 
-    public class SPSite : IDisposable
+    public class SPSite
     {
         internal XElement Data;
         private Uri url;
@@ -78,11 +78,9 @@ namespace Microsoft.SharePoint
             }
             return null;
         }
-
-        public void Dispose() { }
     }
 
-    public class SPWeb : IDisposable
+    public class SPWeb
     {
         internal XElement Element;
 
@@ -108,8 +106,6 @@ namespace Microsoft.SharePoint
                 return Site.FindUser(http.User.Identity.Name);
             }
         }
-
-        public void Dispose() { }
     }
 
     public class SPListCollection

@@ -10,7 +10,7 @@ namespace Microsoft.SharePoint
         private XElement element;
         internal SPUser(XElement element, int id) { this.element = element; ID = id; }
 
-        public int ID { get; private set; }
+        internal int ID { get; private set; }
         public string Name { get { return (string)element.Attribute("name"); } }
         public string LoginName { get { return (string)element.Attribute("login"); } }
         public string Email { get { return (string)element.Attribute("email") ?? ""; } }
@@ -29,15 +29,13 @@ namespace Microsoft.SharePoint
             {
                 if (!names.Any(n => string.Equals(n.Trim(), name, StringComparison.OrdinalIgnoreCase)))
                     throw new SPException("Group cannot be found.");
-                return new SPGroup(name);
+                return new SPGroup();
             }
         }
     }
 
     public class SPGroup
     {
-        internal SPGroup(string name) { Name = name; }
-        public string Name { get; private set; }
     }
 
     public class SPException : Exception

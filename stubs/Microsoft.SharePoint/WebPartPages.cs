@@ -24,10 +24,8 @@ namespace Microsoft.SharePoint.WebPartPages
         public ConsumerParameter(string name, ConsumerParameterCapabilities capabilities)
         {
             Name = name;
-            Capabilities = capabilities;
         }
 
         public string Name { get; private set; }
-        public ConsumerParameterCapabilities Capabilities { get; private set; }
     }
 }
