@@ -2913,7 +2913,7 @@ namespace AEClassifiedsWebpart
                 //
                 if (hasTabs || categoryCombo >= 0)
                 {
-                    string catField = myList.Fields.GetField(categoryField).InternalName;
+                    SPField catField = myList.Fields.GetField(categoryField);
                     if (eventTarget == "__Page" && eventArgument.StartsWith("AECFTab_"))
                         selCategory = eventArgument.Substring(8);
                     else if (categoryCombo >= 0)
@@ -2931,13 +2931,13 @@ namespace AEClassifiedsWebpart
                     {
                         // count the items that pass every other filter
                         Dictionary<string, int> counts = new Dictionary<string, int>();
-                        if (showEmptyTabs && myList.Fields.GetField(categoryField) is SPFieldMultiChoice)
+                        if (showEmptyTabs && catField is SPFieldMultiChoice)
                         {
-                            foreach (string c in ((SPFieldMultiChoice)myList.Fields.GetField(categoryField)).Choices) counts[c] = 0;
+                            foreach (string c in ((SPFieldMultiChoice)catField).Choices) counts[c] = 0;
                         }
                         foreach (DataRowView row in new DataView(table, string.Join(" AND ", filters), "", DataViewRowState.CurrentRows))
                         {
-                            string c = LookupValue(row[catField].ToString());
+                            string c = LookupValue(row[catField.InternalName].ToString());
                             if (c == "") continue;
                             counts[c] = counts.ContainsKey(c) ? counts[c] + 1 : 1;
                         }
@@ -2960,19 +2960,11 @@ namespace AEClassifiedsWebpart
                         {
                             Categories.Add(c);
                             CatCounter.Add(counts[c]);
-                            string colour = "";
-                            foreach (string tc in tabColors.Split(','))
-                            {
-                                int stx = tc.IndexOf(":");
-                                if (stx > 0 && tc.Substring(0, stx).Trim() == c) colour = ";background-color:" + tc.Substring(stx + 1);
-                            }
+                            string colour = TabSetting(tabColors, c);
+                            if (colour != "") colour = ";background-color:" + colour;
                             CatColours.Add(colour);
-                            string icon = "";
-                            foreach (string ti in tabIcons.Split(','))
-                            {
-                                int stx = ti.IndexOf(":");
-                                if (stx > 0 && ti.Substring(0, stx).Trim() == c) icon = "<img src='" + ti.Substring(stx + 1) + "' border=0>&nbsp;";
-                            }
+                            string icon = TabSetting(tabIcons, c);
+                            if (icon != "") icon = "<img src='" + icon + "' border=0>&nbsp;";
                             string tab = tabCss + colour;
                             if (c == selCategory) tab += ";" + activeTabCss;
                             string onclick = " ONCLICK=\"javascript:__doPostBack('__Page', 'AECFTab_" + HttpUtility.HtmlAttributeEncode(c.Replace("'", "\\'")) + "');javascript:return false;\"";
@@ -2981,7 +2973,7 @@ namespace AEClassifiedsWebpart
                         }
                     }
 
-                    if (selCategory != "") filters.Add(EqualsFilter(catField, selCategory));
+                    if (selCategory != "") filters.Add(EqualsFilter(catField.InternalName, selCategory));
                 }
 
                 //
@@ -3031,6 +3023,18 @@ namespace AEClassifiedsWebpart
                 lit += "<br>List Error: " + eL.Message;
                 if (trace) dmp += "<br><font color=red>List Error: " + eL.Message + "</font><br>" + eL.StackTrace;
             }
+        }
+
+        // a category's value in a "Category:value,Category:value" option; empty when it has none
+        private static string TabSetting(string option, string category)
+        {
+            string found = "";
+            foreach (string s in option.Split(','))
+            {
+                int stx = s.IndexOf(":");
+                if (stx > 0 && s.Substring(0, stx).Trim() == category) found = s.Substring(stx + 1);
+            }
+            return found;
         }
 
         // a lookup's "id;#value" as its value

@@ -214,19 +214,27 @@ namespace Microsoft.SharePoint
             string raw = Raw(name);
             if (name == "EncodedAbsUrl") return list.Web.Url + "/" + list.Url + "/" + Raw("FileLeafRef");
             if (name == "DocIcon") return Path.GetExtension(Raw("FileLeafRef")).TrimStart('.');
+            if (type == "Attachments") return raw != "";
+            SPUser user = (type == "User") ? list.Web.Site.FindUser(raw) : null;
+            if (user != null)
+            {
+                if (!expandUser) return user.ID + ";#" + user.Name;
+                return user.ID + ";#" + user.Name + ",#" + user.LoginName + ",#" + user.Email + ",#" + user.Email + ",#" + user.Name;
+            }
+            return raw == "" ? (object)DBNull.Value : Convert.ChangeType(raw, ColumnType(type), CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The type of a field's values: DateTime for dates, numbers for Number/Currency, int for ID, Boolean for Attachments.</summary>
+        internal static Type ColumnType(string type)
+        {
             switch (type)
             {
-                case "Attachments": return raw != "";
-                case "Counter": case "Integer": case "ModStat": return raw == "" ? (object)DBNull.Value : int.Parse(raw, CultureInfo.InvariantCulture);
-                case "Number": case "Currency": return raw == "" ? (object)DBNull.Value : double.Parse(raw, CultureInfo.InvariantCulture);
-                case "DateTime": return raw == "" ? (object)DBNull.Value : DateTime.Parse(raw, CultureInfo.InvariantCulture);
-                case "User":
-                    SPUser user = list.Web.Site.FindUser(raw);
-                    if (user == null) return raw == "" ? (object)DBNull.Value : raw;
-                    if (!expandUser) return user.ID + ";#" + user.Name;
-                    return user.ID + ";#" + user.Name + ",#" + user.LoginName + ",#" + user.Email + ",#" + user.Email + ",#" + user.Name;
+                case "Attachments": return typeof(bool);
+                case "Counter": case "Integer": case "ModStat": return typeof(int);
+                case "Number": case "Currency": return typeof(double);
+                case "DateTime": return typeof(DateTime);
             }
-            return raw == "" ? (object)DBNull.Value : raw;
+            return typeof(string);
         }
     }
 
@@ -254,15 +262,7 @@ namespace Microsoft.SharePoint
             List<SPField> fields = list.Fields.Cast<SPField>().ToList();
             foreach (SPField f in fields)
             {
-                Type t = typeof(string);
-                switch (f.TypeAsString)
-                {
-                    case "Attachments": t = typeof(bool); break;
-                    case "Counter": case "Integer": case "ModStat": t = typeof(int); break;
-                    case "Number": case "Currency": t = typeof(double); break;
-                    case "DateTime": t = typeof(DateTime); break;
-                }
-                table.Columns.Add(f.InternalName, t);
+                table.Columns.Add(f.InternalName, SPListItem.ColumnType(f.TypeAsString));
             }
             foreach (SPListItem item in items)
                 table.Rows.Add(fields.Select(f => item.Value(f.InternalName, f.TypeAsString, expandUser)).ToArray());
