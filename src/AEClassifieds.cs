@@ -334,6 +334,7 @@ namespace AEClassifiedsWebpart
         private string[] formats;
         private string[] hasmore;
         private string[] colType;
+        private bool[] richText;
         private string[] columnInternalNames;
         private string[] viewcol;
         private string pageURL;
@@ -1157,7 +1158,7 @@ namespace AEClassifiedsWebpart
                                     //
                                     // determine target
                                     //
-                                    if (ctx.EndsWith("popup"))
+                                    if (ctx.EndsWith("popup'"))
                                     {
                                         string addPar = "";
                                         if (imgCell.EndsWith(".pdf"))
@@ -1511,8 +1512,8 @@ namespace AEClassifiedsWebpart
 
                                 else
                                 {
-                                    // check for INFOPATH html
-                                    if (val.Contains("&lt;"))
+                                    // check for INFOPATH html (rich text columns only: plain text stays encoded)
+                                    if (richText[i] && val.Contains("&lt;"))
                                     {
                                         if (trace) { dmp += "<br>RowBound HTML=" + val; }
                                         val = val.Replace("&lt;", "<");
@@ -1723,7 +1724,7 @@ namespace AEClassifiedsWebpart
             // CSS style over-ride
             if (System.Web.HttpContext.Current.Request.QueryString["css"] != null)
             {
-                cssStyle = System.Web.HttpContext.Current.Request.QueryString["css"];
+                cssStyle = System.Web.HttpContext.Current.Request.QueryString["css"].Replace("<", "\\3c ");
             }
 
             //
@@ -1732,7 +1733,7 @@ namespace AEClassifiedsWebpart
             string options = _Options;
             if (System.Web.HttpContext.Current.Request.QueryString["options"] != null)
             {
-                options = System.Web.HttpContext.Current.Request.QueryString["options"];
+                options = System.Web.HttpUtility.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["options"]);
             }
 
             string[] optionList = options.Split('|');
@@ -1791,7 +1792,7 @@ namespace AEClassifiedsWebpart
                         detailViewTemplate = val;
                         break;
                     case "target":
-                        linkTarget = " target=" + val;
+                        linkTarget = " target='" + val + "'";
                         break;
                     case "visit":
                         visitCaption = val;
@@ -2060,7 +2061,7 @@ namespace AEClassifiedsWebpart
 
                 //
                 // check list details
-                pageURL = System.Web.HttpContext.Current.Request.Url.PathAndQuery;
+                pageURL = System.Web.HttpContext.Current.Request.Url.PathAndQuery.Replace("'", "%27");
                 siteName = _SiteName;
                 if (System.Web.HttpContext.Current.Request.QueryString["site"] != null)
                 {
@@ -2103,7 +2104,7 @@ namespace AEClassifiedsWebpart
                     if (detailViewTemplate != "default")
                         detailViewUrl = myWeb.Url + "/_layouts/AEClassifiedsWebpart/AEClassifiedsDetailView.aspx";
 
-                referrerUrl = System.Web.HttpContext.Current.Request.Url.PathAndQuery.Replace("&", "%26");
+                referrerUrl = System.Web.HttpContext.Current.Request.Url.PathAndQuery.Replace("&", "%26").Replace("'", "%27");
 
                 localeTooltips = allowPostButtons.Split(';');
 
@@ -2747,6 +2748,7 @@ namespace AEClassifiedsWebpart
                 //
                 // columns: internal names and types
                 //
+                richText = new bool[columns.Length];
                 for (int i = 0; i < columns.Length; i++)
                 {
                     if (columns[i] == "Report" || columns[i] == "Edit")
@@ -2760,6 +2762,7 @@ namespace AEClassifiedsWebpart
                     SPField field = myList.Fields.GetField(columns[i]);
                     columnInternalNames[i] = field.InternalName;
                     colType[i] = field.TypeAsString;
+                    richText[i] = field is SPFieldMultiLineText && ((SPFieldMultiLineText)field).RichText;
                     if (colType[i] == "Currency") Currency.Add(columns[i]);
                     if (trace) dmp += "<li>Column " + columns[i] + "=" + columnInternalNames[i] + "|" + colType[i];
                 }
@@ -3274,8 +3277,8 @@ namespace AEClassifiedsWebpart
                         csDlg += "alert(dialogResult + '|' + returnValue);";
                     }
                     if (isSPFx)
-                        csDlg += "  location.href = '" + System.Web.HttpContext.Current.Request.Url.PathAndQuery + "';\n";
-                    csDlg += "  if (dialogResult == 1 && returnValue != 0) location.href = '" + System.Web.HttpContext.Current.Request.Url.PathAndQuery + "';\n";
+                        csDlg += "  location.href = '" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.Url.PathAndQuery) + "';\n";
+                    csDlg += "  if (dialogResult == 1 && returnValue != 0) location.href = '" + System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.Url.PathAndQuery) + "';\n";
                     csDlg += "};\n";
                     csDlg += "</script>\n";
                     writer.Write(csDlg);
@@ -3317,7 +3320,7 @@ namespace AEClassifiedsWebpart
 
                     if (isSPFx)
                     {
-                        string ifrId = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+                        string ifrId = System.Web.HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
                         // resize iframe, close currently opened modal dialog to avoid conflicts
                         csDlg = "<script type=\"text/javascript\">\n";
                         csDlg += "window.onload=function() {window.parent.document.getElementById('AEIF_" + ifrId + "').height=document.getElementById('" + this.ClientID + "').scrollHeight + 30};\n";
@@ -3353,7 +3356,7 @@ namespace AEClassifiedsWebpart
             string foot = _FooterText;
             if (System.Web.HttpContext.Current.Request.QueryString["footer"] != null)
             {
-                foot = System.Web.HttpContext.Current.Request.QueryString["footer"];
+                foot = System.Web.HttpUtility.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["footer"]);
             }
             if (!string.IsNullOrEmpty(foot)) writer.Write(foot);
 

@@ -108,6 +108,7 @@ namespace Microsoft.SharePoint
         internal static SPField Create(XElement element)
         {
             string type = (string)element.Attribute("type");
+            if (type == "Note") return new SPFieldMultiLineText() { Element = element };
             return type == "Choice" || type == "MultiChoice" ? new SPFieldMultiChoice() { Element = element } : new SPField() { Element = element };
         }
 
@@ -127,6 +128,11 @@ namespace Microsoft.SharePoint
                 return choices;
             }
         }
+    }
+
+    public class SPFieldMultiLineText : SPField
+    {
+        public bool RichText { get { return (bool?)Element.Attribute("richtext") ?? false; } }
     }
 
     public class SPFieldCollection : IEnumerable

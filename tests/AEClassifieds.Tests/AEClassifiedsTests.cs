@@ -53,6 +53,15 @@ namespace AEClassifieds.Tests
             Assert.Contains("'Site Name' Error", wrongSite);
             Assert.DoesNotContain("Mountain bike", wrongSite);
         }
+
+        [Fact]
+        public void PageUrl_QuotesInTheQueryStayInsideScriptsAndLinks()
+        {
+            string html = host.Get("/list.aspx?ifr=wp'1&cat=Kid's", "alice");
+            Assert.Matches(@"getElementById\('AEIF_wp\\(u0027|')1'\)", html);
+            Assert.Matches(@"location\.href = '/list\.aspx\?ifr=wp\\(u0027|')1&cat=Kid\\(u0027|')s';", html);
+            Assert.Contains("&Source=/list.aspx?ifr=wp%271%26cat=Kid%27s&list=Ads", html);
+        }
         #endregion
 
         #region list
@@ -110,6 +119,14 @@ namespace AEClassifieds.Tests
             Assert.Contains("<a href='" + host.BaseUrl + "/Docs/report.pdf'>report</a>", html);
             Assert.Contains("<img src='/_layouts/15/images/icpdf.gif' />", html);
             Assert.Contains("Type : txt", html);
+        }
+
+        [Fact]
+        public void TextColumns_PlainTextStaysTextRichTextShowsItsMarkup()
+        {
+            string html = host.Get("/list.aspx?list=Notes&template=Title;Plug;Description", null);
+            Assert.Contains(">USB &lt;C&gt; to HDMI<", html);
+            Assert.Contains("><b>As new</b><", html);
         }
 
         [Fact]

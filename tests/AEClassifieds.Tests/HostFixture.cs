@@ -61,6 +61,14 @@ namespace AEClassifieds.Tests
       <item ID='1' FileLeafRef='report.pdf' />
       <item ID='2' FileLeafRef='notes.txt' />
     </list>
+    <list title='Notes' url='Lists/Notes'>
+      <field name='Title' type='Text' />
+      <field name='Category' type='Choice' choices='Toys' />
+      <field name='Plug' type='Text' />
+      <field name='Description' type='Note' richtext='true' />
+      <field name='ID' type='Counter' />
+      <item ID='1' Title='Cable' Category='Toys' Plug='USB &lt;C&gt; to HDMI' Description='&lt;b&gt;As new&lt;/b&gt;' />
+    </list>
     <list title='Empty' url='Lists/Empty'>
       <field name='Title' type='Text' />
       <field name='ID' type='Counter' />
