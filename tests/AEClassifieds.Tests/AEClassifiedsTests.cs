@@ -29,7 +29,7 @@ namespace AEClassifieds.Tests
 
         #region start and page modes
         [Fact]
-        public void StartJob_ShowsFilterBarAndPostLinkToSignedInUserOnly()
+        public void Start_ShowsFilterBarAndPostLinkToSignedInUserOnly()
         {
             string html = host.Get("/list.aspx", "alice");
             Assert.Contains("class=AECFFilter", html);
@@ -66,7 +66,7 @@ namespace AEClassifieds.Tests
 
         #region list
         [Fact]
-        public void ListJob_ShowsItemsWithLinksDatesAuthorsPricesAndThumbnails()
+        public void List_ShowsItemsWithLinksDatesAuthorsPricesAndThumbnails()
         {
             string html = host.Get("/list.aspx", null);
             Assert.Equal(5, Titles(html).Count);
@@ -143,7 +143,7 @@ namespace AEClassifieds.Tests
 
         #region tabs
         [Fact]
-        public void TabsJob_CountsTabsAndClickFiltersAndMarksTab()
+        public void Tabs_CountsTabsAndClickFiltersAndMarksTab()
         {
             string html = host.Get("/list.aspx", null);
             Assert.Contains(">Bikes (2)</a>", html);
@@ -180,7 +180,7 @@ namespace AEClassifieds.Tests
 
         #region search and connections
         [Fact]
-        public void SearchJob_TextBoxAndDropDownFilterItems()
+        public void Search_TextBoxAndDropDownFilterItems()
         {
             string html = host.Get("/list.aspx", null);
             string box = Regex.Match(html, "name=\"([^\"]*AECFWPtbox0)\"").Groups[1].Value;
@@ -220,7 +220,7 @@ namespace AEClassifieds.Tests
         }
 
         [Fact]
-        public void ConnectionsJob_FilterValuesAndFieldValueLimitItems()
+        public void Connections_FilterValuesAndFieldValueLimitItems()
         {
             // URL filters: price feeds "Filter Value {2}" (Price), cat the field value for "$Category"
             Assert.Equal(5, Titles(host.Get("/connected.aspx", null)).Count);
@@ -234,7 +234,7 @@ namespace AEClassifieds.Tests
 
         #region views, my items, author's tools
         [Fact]
-        public void ViewsJob_FirstViewOnLoadAndOtherViewOnChoice()
+        public void Views_FirstViewOnLoadAndOtherViewOnChoice()
         {
             string html = host.Get("/views.aspx", null);
             Assert.Equal(new[] { "Wardrobe", "Sofa", "Mountain bike" }, Titles(html));
@@ -247,7 +247,7 @@ namespace AEClassifieds.Tests
         }
 
         [Fact]
-        public void MyItemsJob_ToggleShowsOwnItemsThenAllAgain()
+        public void MyItems_ToggleShowsOwnItemsThenAllAgain()
         {
             string html = host.Get("/list.aspx", "alice");
             Assert.Contains("<span>View my items</span>", html);
@@ -260,7 +260,7 @@ namespace AEClassifieds.Tests
         }
 
         [Fact]
-        public void AuthorToolsJob_EditIconsOnOwnItemsAndRelistOnExpired()
+        public void AuthorTools_EditIconsOnOwnItemsAndRelistOnExpired()
         {
             string html = host.Get("/tools.aspx", "alice");
             Assert.Contains("/Lists/Ads/EditForm.aspx?ID=1&", html);
