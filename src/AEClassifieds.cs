@@ -2174,15 +2174,15 @@ namespace AEClassifiedsWebpart
                 // create layout
                 //
                 string defMap = template + ";" + idColumn;
-                columns = (defMap).Split(';');
-                headers = (defMap).Split(';');
-                styles = (defMap).Split(';');
-                hiddens = (defMap).Split(';');
-                formats = (defMap).Split(';');
-                hasmore = (defMap).Split(';');
-                colType = (defMap).Split(';');
-                viewcol = (defMap).Split(';');
-                columnInternalNames = (defMap).Split(';');
+                columns = defMap.Split(';');
+                headers = defMap.Split(';');
+                styles = defMap.Split(';');
+                hiddens = defMap.Split(';');
+                formats = defMap.Split(';');
+                hasmore = defMap.Split(';');
+                colType = defMap.Split(';');
+                viewcol = defMap.Split(';');
+                columnInternalNames = defMap.Split(';');
 
                 for (int i = 0; i < columns.Length; i++)
                 {
@@ -2613,17 +2613,17 @@ namespace AEClassifiedsWebpart
                 {
                     gv = new MySPGridView();
 
-                    ((GridView)gv).EnableViewState = false;
-                    ((GridView)gv).AutoGenerateColumns = false;
+                    gv.EnableViewState = false;
+                    gv.AutoGenerateColumns = false;
 
                     // sorting
-                    ((GridView)gv).AllowSorting = true;
+                    gv.AllowSorting = true;
 
-                    ((GridView)gv).Sorting += new GridViewSortEventHandler(gv_Sorting);
+                    gv.Sorting += new GridViewSortEventHandler(gv_Sorting);
 
                     if (!string.IsNullOrEmpty(emptyTabText))
                     {
-                        ((GridView)gv).EmptyDataText = emptyTabText;
+                        gv.EmptyDataText = emptyTabText;
                     }
 
                     //
@@ -2635,71 +2635,71 @@ namespace AEClassifiedsWebpart
                     }
                     if (pageSize > 0)
                     {
-                        ((GridView)gv).AllowPaging = true;
-                        ((GridView)gv).PageSize = pageSize;
-                        if (pagerPos == "1") ((GridView)gv).PagerSettings.Position = PagerPosition.Top;
-                        else if (pagerPos == "2") ((GridView)gv).PagerSettings.Position = PagerPosition.TopAndBottom;
-                        ((GridView)gv).PagerStyle.CssClass = "AECFpager";
+                        gv.AllowPaging = true;
+                        gv.PageSize = pageSize;
+                        if (pagerPos == "1") gv.PagerSettings.Position = PagerPosition.Top;
+                        else if (pagerPos == "2") gv.PagerSettings.Position = PagerPosition.TopAndBottom;
+                        gv.PagerStyle.CssClass = "AECFpager";
                         if (ajaxPagerPos == "center")
-                            ((GridView)gv).PagerStyle.HorizontalAlign = HorizontalAlign.Center;
+                            gv.PagerStyle.HorizontalAlign = HorizontalAlign.Center;
                         else
                             if (ajaxPagerPos == "right")
-                                ((GridView)gv).PagerStyle.HorizontalAlign = HorizontalAlign.Right;
+                                gv.PagerStyle.HorizontalAlign = HorizontalAlign.Right;
 
                         if (!string.IsNullOrEmpty(pagerButtons))
                         {
                             switch (pagerButtons)
                             {
                                 case "1":
-                                    ((GridView)gv).PagerSettings.Mode = PagerButtons.NextPrevious;
+                                    gv.PagerSettings.Mode = PagerButtons.NextPrevious;
                                     break;
                                 case "2":
-                                    ((GridView)gv).PagerSettings.Mode = PagerButtons.NextPreviousFirstLast;
+                                    gv.PagerSettings.Mode = PagerButtons.NextPreviousFirstLast;
                                     break;
                                 case "3":
-                                    ((GridView)gv).PagerSettings.Mode = PagerButtons.NumericFirstLast;
+                                    gv.PagerSettings.Mode = PagerButtons.NumericFirstLast;
                                     break;
                                 default:
-                                    ((GridView)gv).PagerSettings.Mode = PagerButtons.Numeric;
+                                    gv.PagerSettings.Mode = PagerButtons.Numeric;
                                     break;
                             }
-                            ((GridView)gv).PagerSettings.PageButtonCount = pageButtonCount;
+                            gv.PagerSettings.PageButtonCount = pageButtonCount;
                             string[] pagerLabels = pagerCaptions.Split(',');
                             if (pagerLabels[0].EndsWith(".gif"))
-                                ((GridView)gv).PagerSettings.FirstPageText = "<img src='" + imagePath + "/" + pagerLabels[0] + "' border=0>";
+                                gv.PagerSettings.FirstPageText = "<img src='" + imagePath + "/" + pagerLabels[0] + "' border=0>";
                             else
-                                ((GridView)gv).PagerSettings.FirstPageText = pagerLabels[0];
+                                gv.PagerSettings.FirstPageText = pagerLabels[0];
 
                             if (pagerLabels[1].EndsWith(".gif"))
-                                ((GridView)gv).PagerSettings.PreviousPageText = "<img src='" + imagePath + "/" + pagerLabels[1] + "' border=0>";
+                                gv.PagerSettings.PreviousPageText = "<img src='" + imagePath + "/" + pagerLabels[1] + "' border=0>";
                             else
-                                ((GridView)gv).PagerSettings.PreviousPageText = pagerLabels[1];
+                                gv.PagerSettings.PreviousPageText = pagerLabels[1];
 
                             if (pagerLabels[2].EndsWith(".gif"))
-                                ((GridView)gv).PagerSettings.NextPageText = "<img src='" + imagePath + "/" + pagerLabels[2] + "' border=0>";
+                                gv.PagerSettings.NextPageText = "<img src='" + imagePath + "/" + pagerLabels[2] + "' border=0>";
                             else
-                                ((GridView)gv).PagerSettings.NextPageText = pagerLabels[2];
+                                gv.PagerSettings.NextPageText = pagerLabels[2];
 
                             if (pagerLabels[3].EndsWith(".gif"))
-                                ((GridView)gv).PagerSettings.LastPageText = "<img src='" + imagePath + "/" + pagerLabels[3] + "' border=0>";
+                                gv.PagerSettings.LastPageText = "<img src='" + imagePath + "/" + pagerLabels[3] + "' border=0>";
                             else
-                                ((GridView)gv).PagerSettings.LastPageText = pagerLabels[3];
+                                gv.PagerSettings.LastPageText = pagerLabels[3];
                         }
-                        ((GridView)gv).PageIndexChanging += new GridViewPageEventHandler(gv_PageIndexChanging);
+                        gv.PageIndexChanging += new GridViewPageEventHandler(gv_PageIndexChanging);
                     }
-                    ((GridView)gv).RowDataBound += new GridViewRowEventHandler(gv_RowDataBound);
+                    gv.RowDataBound += new GridViewRowEventHandler(gv_RowDataBound);
 
                     // header visibility
                     if (!_ShowHeader)
                     {
-                        ((GridView)gv).ShowHeader = false;
+                        gv.ShowHeader = false;
                     }
                     this.Controls.Add(gv);
 
                     // reset pager template
                     if (pageSize > 0)
                     {
-                        ((GridView)gv).PagerTemplate = null;
+                        gv.PagerTemplate = null;
                     }
                 }
                 catch (Exception eGV)
