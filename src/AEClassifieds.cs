@@ -1121,7 +1121,6 @@ namespace AEClassifiedsWebpart
                                     else
                                         editIcons = "&nbsp;<a href='" + editURL + viewId + "&Source=" + pageURL + "'><img src='" + this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "AEClassifiedsWebpart.edit.gif") + "' border=0 title='" + localeTooltips[0] + "..'></a>";
                                 }
-                                e.Row.Cells[iCol].Text = editIcons;
                                 e.Row.Cells[iCol].Text = "<nobr>" + editIcons + "</nobr>";
                             }
 
@@ -1659,7 +1658,7 @@ namespace AEClassifiedsWebpart
 
             // native 2013 or using 2007 ?
             SPVersion = Microsoft.SharePoint.Administration.SPFarm.Local.BuildVersion.Major;
-            int SPBuild = Microsoft.SharePoint.Administration.SPFarm.Local.BuildVersion.Build;
+            SPBuild = Microsoft.SharePoint.Administration.SPFarm.Local.BuildVersion.Build;
             dmp += "<li>SP Version=" + SPVersion + "|Build=" + SPBuild;
             if (SPVersion >= 15)
             {
