@@ -389,7 +389,7 @@ namespace AEClassifiedsWebpart
         private bool showEmptyTabs;
         private int nbrFilterConnections = 0;
         private string[] localeTooltips;
-        private bool vieAllTabOnTop = false;
+        private bool viewAllTabOnTop = false;
         private bool showOnBehalfUser = false;
         private Button FilterButton;
         private bool chromeBrowser;
@@ -1920,7 +1920,7 @@ namespace AEClassifiedsWebpart
                         allowPostButtons = val;
                         break;
                     case "viewallontop":
-                        vieAllTabOnTop = (val == "1");
+                        viewAllTabOnTop = (val == "1");
                         break;
                     case "showonbehalf":
                         showOnBehalfUser = (val == "1");
@@ -2971,7 +2971,7 @@ namespace AEClassifiedsWebpart
                             if (c == selCategory) tab += ";" + activeTabCss;
                             string onclick = " ONCLICK=\"javascript:__doPostBack('__Page', 'AECFTab_" + HttpUtility.HtmlAttributeEncode(c.Replace("'", "\\'")) + "');javascript:return false;\"";
                             string td = "<td class=AECFTab style='" + tab + "'><a " + tabLinkStyle + onclick + " href='#'>" + icon + HttpUtility.HtmlEncode(c) + " (" + counts[c] + ")</a></td>";
-                            filterTabs += vieAllTabOnTop ? rowBreak + td : td + rowBreak;
+                            filterTabs += viewAllTabOnTop ? rowBreak + td : td + rowBreak;
                         }
                     }
 
@@ -3120,7 +3120,7 @@ namespace AEClassifiedsWebpart
                         // add postback event
                         //
                         string emptytab = "<td class=AECFTab style='" + tab + "'><a id='aeCFTabId' " + tabLinkStyle + vAPb + " href='#'>" + emptyTab + "</a></td>";
-                        if (vieAllTabOnTop)
+                        if (viewAllTabOnTop)
                         {
                             filterTabs = emptytab + filterTabs;
                         }
