@@ -26,10 +26,10 @@ namespace AEClassifiedsWebpart
                     return;
 
                 {
-                    object SortByObj = DataBinder.GetPropertyValue(args.Row.DataItem, base.GroupField);
-                    string strSortByValue = string.Empty;
+                    object GroupByObj = DataBinder.GetPropertyValue(args.Row.DataItem, base.GroupField);
+                    string strGroupByValue = string.Empty;
                     // Rows with no value in the group field keep the base heading.
-                    if (SortByObj == null)
+                    if (GroupByObj == null)
                         return;
 
                     SPGridViewRow Row = args.Row as SPGridViewRow;
@@ -40,14 +40,14 @@ namespace AEClassifiedsWebpart
                     // keep their empty heading.
                     if (Row.HeaderText != null)
                     {
-                        strSortByValue = SortByObj.ToString();
-                        int intMultiLookupMarkup = strSortByValue.IndexOf(";#");
+                        strGroupByValue = GroupByObj.ToString();
+                        int intMultiLookupMarkup = strGroupByValue.IndexOf(";#");
                         // Only a marker after the first character counts; the text before it is
                         // dropped. For "3;#Cars" the value becomes "Cars", while ";#Cars" is left
                         // unchanged.
                         if (intMultiLookupMarkup > 0)
                         {
-                            strSortByValue = strSortByValue.Substring(intMultiLookupMarkup + 2);
+                            strGroupByValue = strGroupByValue.Substring(intMultiLookupMarkup + 2);
                         }
 
                         if (this.DisplayGroupFieldName)
@@ -63,11 +63,11 @@ namespace AEClassifiedsWebpart
 
                             // The value is encoded separately because the name was already encoded
                             // above.
-                            Row.HeaderText = Row.HeaderText + " : " + SPHttpUtility.HtmlEncode(strSortByValue);
+                            Row.HeaderText = Row.HeaderText + " : " + SPHttpUtility.HtmlEncode(strGroupByValue);
                         }
                         else
                         {
-                            Row.HeaderText = SPHttpUtility.HtmlEncode(strSortByValue);
+                            Row.HeaderText = SPHttpUtility.HtmlEncode(strGroupByValue);
                         }
                     }
                 }
